@@ -15,6 +15,20 @@ namespace BelsaVia
         Font = 4,
     };
 
+    public enum TELTAREXChipType
+    {
+        Chip_None,
+        Chip_9260,
+        Chip_9G20,
+    };
+
+    public enum TELTAREXSamBin
+    {
+        SamBin_Lowlevelinit,
+        SamBin_Extram,
+        SamBin_Burn,
+    };
+
 
     //定义Atmel Flash固件头结构体
     [StructLayout(LayoutKind.Sequential, Pack = 1)]

@@ -1,0 +1,20 @@
+using BelsaVia;
+using Xunit;
+
+// TELTAREX_Control keeps its whole session in statics.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BelsaVia.Tests
+{
+    public class DeviceTests
+    {
+        [Fact]
+        public void IsTeltarexDevice_MatchesTheBoardsPnpId()
+        {
+            string board = @"USB\VID_03EB&PID_6124&MI_01\7&19B45E32&0&0001";
+            string other = @"USB\VID_0403&PID_6001\A50285BI";
+            Assert.True(TELTAREX_Control.IsTeltarexDevice(board, board));
+            Assert.False(TELTAREX_Control.IsTeltarexDevice(other, other));
+        }
+    }
+}
