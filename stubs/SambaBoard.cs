@@ -53,6 +53,7 @@ namespace Stubs
             string text = Encoding.ASCII.GetString(buffer, offset, count);
             string[] args = text.Substring(1, text.IndexOf('#') - 1).Split(',');
             uint addr = args[0].Length > 0 ? uint.Parse(args[0], NumberStyles.HexNumber) : 0;
+            uint value = args.Length > 1 ? uint.Parse(args[1], NumberStyles.HexNumber) : 0;
             switch (text[0])
             {
                 case 'N':
@@ -64,15 +65,15 @@ namespace Stubs
                     }
                     break;
                 case 'W':
-                    SetWord(addr, uint.Parse(args[1], NumberStyles.HexNumber));
+                    SetWord(addr, value);
                     break;
                 case 'w':
-                    for (uint i = 0; i < uint.Parse(args[1], NumberStyles.HexNumber); i++)
+                    for (uint i = 0; i < value; i++)
                         reply.Enqueue(Get(addr + i));
                     break;
                 case 'S':
                     payloadAddress = addr;
-                    payloadLeft = uint.Parse(args[1], NumberStyles.HexNumber);
+                    payloadLeft = value;
                     break;
                 case 'G':
                     Run(addr);
