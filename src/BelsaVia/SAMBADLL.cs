@@ -40,7 +40,7 @@ namespace BelsaVia
                     // COM name yields false.
                     if (portName.Equals(device.DeviceID))
                     {
-                        string str = device.PnpDeviceID.ToLower();
+                        string str = (device.PnpDeviceID ?? string.Empty).ToLower();
                         return str.Contains(deviceID);
                     }
                 }

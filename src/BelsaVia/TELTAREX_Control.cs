@@ -154,6 +154,7 @@ namespace BelsaVia
             uint flashaddr, offset, blocksize, size;
             int writeSize;
             UInt32 flashMaxBlockSize = 0;
+            bool written = true;
             BinHead header = new BinHead();
 
             header = (BinHead)ConvertFunction.ByteArrayToStructure(array, typeof(BinHead), 0);
@@ -174,7 +175,7 @@ namespace BelsaVia
 
             Console.WriteLine("+Erase Flash:");
             // The step is the block size the previous erase reported, so each block's size sets
-            // where the next erase begins.
+            // where the next erase begins; a failed erase reports no size and ends the burn.
             for (UInt32 i = flashaddr; i < (flashaddr + blocksize - offset); i += flashMaxBlockSize)
             {
                 if (false == Erase_Norflash(i, out flashMaxBlockSize))
@@ -182,6 +183,7 @@ namespace BelsaVia
                     Console.WriteLine(" Addr:0x{0:X8}, Erase Fail...", i);
                     string msg = string.Format("Addr:0x{0:X8}, Erase Fail...", i);
                     MessageBox.Show(msg, Resources.MSG_ERROR, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    return false;
                 }
                 else
                 {
@@ -192,7 +194,7 @@ namespace BelsaVia
 
             Console.WriteLine("+Write Flash:");
             // Writes in chunks of the last reported erase block size, for example 0x10000; a
-            // failed chunk is shown to the user and writing carries on.
+            // failed chunk is shown to the user, writing carries on and the burn then fails.
             for (UInt32 i = offset; i < blocksize; i += flashMaxBlockSize)
             {
                 writeSize = (int)Math.Min(flashMaxBlockSize, blocksize - i);
@@ -201,6 +203,7 @@ namespace BelsaVia
                     Console.WriteLine(" Addr:0x{0:X8}, Data Index:0x{1:X8}, Size:0x{2:X8}, Write Fail...", flashaddr + i - offset, i, writeSize);
                     string msg = string.Format("Addr:0x{0:X8}, Data Index:0x{1:X8}, Size:0x{2:X8}, Write Fail...", flashaddr + i - offset, i, writeSize);
                     MessageBox.Show(msg, Resources.MSG_ERROR, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    written = false;
                 }
                 else
                 {
@@ -208,7 +211,7 @@ namespace BelsaVia
                 }
             }
             Console.WriteLine("-Write Flash.");
-            return true;
+            return written;
         }
 
         public static bool IsTeltarexDevice(string portName, string portInfo)
