@@ -16,9 +16,9 @@ namespace BelsaVia
             using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * From Win32_SerialPort"))
             using (ManagementObjectCollection collection = searcher.Get())
             {
-                foreach (ManagementBaseObject object_ in collection)
+                foreach (ManagementBaseObject serialPort in collection)
                 {
-                    devices.Add(new SerialDeviceInfo((string)object_.GetPropertyValue("DeviceID"), (string)object_.GetPropertyValue("PNPDeviceID"), (string)object_.GetPropertyValue("Description")));
+                    devices.Add(new SerialDeviceInfo((string)serialPort.GetPropertyValue("DeviceID"), (string)serialPort.GetPropertyValue("PNPDeviceID"), (string)serialPort.GetPropertyValue("Description")));
                 }
             }
             return devices;
