@@ -288,7 +288,7 @@ namespace BelsaVia
             {
                 // Requests four bytes at the address, for example "w20000004,4#"; the reply
                 // overwrites this command buffer, which is always longer than four.
-                string nBytes = "w" + addr.ToString("X8") + "," + ((int)4).ToString() + "#";
+                string nBytes = "w" + addr.ToString("X8") + ",4#";
                 byte[] read = new byte[nBytes.Length];
                 encode.GetBytes(nBytes, 0, nBytes.Length, read, 0); //Char to Byte
                 connection.Write(read);

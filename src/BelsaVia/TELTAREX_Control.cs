@@ -106,7 +106,7 @@ namespace BelsaVia
 
             dll.Write_Int(2, 0x20000004);
             dll.Write_Int((int)addr, 0x2000000C);
-            dll.Write_Int((int)writesize, 0x20000010);
+            dll.Write_Int(writesize, 0x20000010);
             // dataoffset removes the header length from the target, so the first data byte lands
             // exactly at flashaddr.
             dll.Write_Int((int)(flashaddr + offset - dataoffset), 0x20000014);
@@ -135,11 +135,8 @@ namespace BelsaVia
             using (BinaryReader br = new BinaryReader(fs))
             {
                 Byte[] data = new Byte[fs.Length];
-                int index = 0;
-                long datasize = fs.Length;
-
-                br.Read(data, index, (int)datasize);
-                dll.Write_Data(addr, data, (int)datasize);
+                br.Read(data, 0, data.Length);
+                dll.Write_Data(addr, data, data.Length);
             }
             fs.Close();
         }
@@ -151,13 +148,11 @@ namespace BelsaVia
         private static bool download_File2Norflash(Byte[] array)
         {
             uint DataBufferAddr = 0x20003924;
-            uint flashaddr, offset, blocksize, size;
+            uint flashaddr, offset, blocksize;
             int writeSize;
             UInt32 flashMaxBlockSize = 0;
             bool written = true;
-            BinHead header = new BinHead();
-
-            header = (BinHead)ConvertFunction.ByteArrayToStructure(array, typeof(BinHead), 0);
+            BinHead header = (BinHead)ConvertFunction.ByteArrayToStructure(array, typeof(BinHead), 0);
             flashaddr = header.flashaddr;
             // When flashaddr is zero, the header is skipped and only the data is flashed;
             // otherwise the header is written as well.
