@@ -36,7 +36,7 @@ namespace BelsaVia
     {
         /// <summary>
         /// Pack = 1 leaves no padding, so fields sit back to back and the header marshals to 64
-        /// bytes: 24 bytes of scalars up to datacrc32, then 4 + 4 + 20 + 4.
+        /// bytes: 32 bytes of scalars up to datacrc32, then 4 + 4 + 20 + 4.
         /// </summary>
         public uint magic;
         public byte type;
